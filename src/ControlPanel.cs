@@ -67,12 +67,15 @@ namespace SmartBuild
 
             bool open = !_window.activeSelf;
             _window.SetActive(open);
+            GUIManager.BlockInput(open);
             if (open) Refresh();
         }
 
         public static void Close()
         {
-            if (_window != null) _window.SetActive(false);
+            if (!IsOpen) return;
+            _window.SetActive(false);
+            GUIManager.BlockInput(false);
         }
 
         // Brings every field up to date with the shared state. Cheap enough to call every frame.

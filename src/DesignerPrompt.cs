@@ -36,6 +36,7 @@ namespace SmartBuild
                 ControlPanel.Close();
                 _window.transform.SetAsLastSibling();
                 _window.SetActive(true);
+                GUIManager.BlockInput(true);
             }
             catch (System.Exception exception)
             {
@@ -50,6 +51,7 @@ namespace SmartBuild
                 return;
             }
             _window.SetActive(false);
+            GUIManager.BlockInput(false);
             ClosedFrame = Time.frameCount;
         }
 

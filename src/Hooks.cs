@@ -379,4 +379,70 @@ namespace SmartBuild
             return false;
         }
     }
+
+    // Every piece the game builds passes through SetCreator: the placement
+    // history captures the ones a grid or blueprint builds.
+    [HarmonyPatch(typeof(Piece), nameof(Piece.SetCreator))]
+    internal static class CapturePlacedPiecePatch
+    {
+        private static void Postfix(Piece __instance)
+        {
+            try
+            {
+                PlacementHistory.Capture(__instance);
+            }
+            catch (System.Exception ex)
+            {
+                Plugin.LogOnce("capture", "Capturing a placed piece failed: " + ex);
+            }
+        }
+    }
+
+    // The game's scroll read: the wheel's value goes to SmartBuild, and is
+    // zeroed while SmartBuild claims it.
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetMouseScrollWheel))]
+    internal static class ScrollWheelPatch
+    {
+        private static void Postfix(ref float __result)
+        {
+            try
+            {
+                Wheel.Intercept(ref __result);
+            }
+            catch (System.Exception ex)
+            {
+                Plugin.LogOnce("wheel", "Reading the scroll wheel failed: " + ex);
+            }
+        }
+    }
+
+    // Middle mouse on a selected piece deletes the whole selection (asks
+    // first) instead of removing the one piece.
+    [HarmonyPatch(typeof(Player), nameof(Player.RemovePiece))]
+    internal static class SelectionDeletePatch
+    {
+        private static bool Prefix(Player __instance, ref bool __result)
+        {
+            if (__instance != Player.m_localPlayer || !SmartHammer.Equipped(__instance))
+            {
+                return true;
+            }
+
+            try
+            {
+                if (!SelectionDelete.TryIntercept(__instance))
+                {
+                    return true;
+                }
+            }
+            catch (System.Exception ex)
+            {
+                Plugin.LogOnce("selection-delete-click", "Deleting the selection failed: " + ex);
+                return true;
+            }
+
+            __result = false;
+            return false;
+        }
+    }
 }
