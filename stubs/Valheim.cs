@@ -496,6 +496,7 @@ public class Player : Humanoid
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         GameObject selected = m_buildPieces?.GetSelectedPrefab();
+        if (selected != null && selected.GetComponent<Piece>().m_repairPiece) selected = null; // the repair tool has no ghost
         if (m_placementGhost != null && (selected == null || m_placementGhost.name != selected.name))
         {
             UnityEngine.Object.Destroy(m_placementGhost);

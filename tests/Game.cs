@@ -12,7 +12,8 @@ namespace SmartBuild.Tests
 {
     /// <summary>
     /// The stand-in game with SmartBuild loaded once for the run, as the example starts it, with a
-    /// few files on disk first: an old-section setting, another mod binding H, saved blueprints.
+    /// few files on disk first: an old-section setting, another mod binding H, saved blueprints (one
+    /// of them needing a piece no loaded mod has, one broken).
     /// </summary>
     public sealed class Game
     {
@@ -32,6 +33,7 @@ namespace SmartBuild.Tests
             File.WriteAllText(Path.Combine(Config, "example.othermod.cfg"), "[Keys]\nToggle = H\n");
             File.WriteAllText(Path.Combine(Blueprints, "Pair.blueprint"),
                 "#Name:Pair\n#Pieces\nwood_floor;;0;0;0;0;0;0;1;\nstone_wall;;0;0;1;0;0;0;1;\n");
+            File.WriteAllText(Path.Combine(Blueprints, "Relic.blueprint"), "#Name:Relic\n#Pieces\nancient_altar;;0;0;0;0;0;0;1;\n");
             File.WriteAllText(Path.Combine(Blueprints, "Shed.vbuild"), "stone_wall 0 0 0 1 0 0 0\n");
             File.WriteAllText(Path.Combine(Blueprints, "Broken.blueprint"), "#Name:Broken\n#Pieces\nwood_floor;;x;0\n");
             Host = new Host(Output.Add);
@@ -57,6 +59,7 @@ namespace SmartBuild.Tests
         {
             foreach (var control in InputState.All) control.Release();
             ZInput.m_scrollDelta = 0f;
+            Host.Frame();
             for (int i = 0; i < 50 && PlayerLoop.Busy; i++) Host.Frame();
             while (UnifiedPopup.IsVisible()) UnifiedPopup.Pop();
             Menu.Hide();
