@@ -146,15 +146,13 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, ConfigDescription description)
         {
             ConfigFile = file;
-            Definition = definition;
             Description = description;
         }
 
@@ -177,8 +175,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, description)
         {
             _value = Clamp(defaultValue);
         }
@@ -237,7 +235,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (_entries.TryGetValue(definition, out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
             if (_orphans.Remove(definition, out string text))
             {
                 bool saving = SaveOnConfigSet;

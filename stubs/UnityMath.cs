@@ -98,7 +98,6 @@ namespace UnityEngine
 
         // Unity's order: roll about Z, then pitch about X, then yaw about Y.
         public static Quaternion Euler(float x, float y, float z) => Axis(y, 1) * Axis(x, 0) * Axis(z, 2);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public Vector3 eulerAngles
         {
@@ -222,9 +221,6 @@ namespace UnityEngine
             min.x <= other.max.x && max.x >= other.min.x
             && min.y <= other.max.y && max.y >= other.min.y
             && min.z <= other.max.z && max.z >= other.min.z;
-
-        public bool Contains(Vector3 p) =>
-            p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 
     public struct Color
@@ -261,6 +257,5 @@ namespace UnityEngine
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
-        public static bool Approximately(float a, float b) => MathF.Abs(a - b) < 1e-5f;
     }
 }

@@ -417,7 +417,6 @@ public class Player : Humanoid
     public int m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece", "piece_nonsolid");
     public int m_removeRayMask = LayerMask.GetMask("Default", "static_solid", "piece", "piece_nonsolid");
     public bool m_noPlacementCost;
-    public float m_maxPlaceDistance = 8f;
     /// <summary>The stand-in's own: where the player looks, the point the ghost goes to.</summary>
     public Vector3 m_lookPoint;
     /// <summary>The stand-in's own: the last emote and Guardian Power the game let through.</summary>

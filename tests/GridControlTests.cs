@@ -111,6 +111,23 @@ namespace SmartBuild.Tests
         }
 
         [Fact]
+        public void J10_Hold_RefusesPlacingOutsideTheLoadedAreaWhateverTheReach()
+        {
+            float reach = ModConfig.HoldReach.Value;
+            ModConfig.HoldReach.Value = 1000f;
+            try
+            {
+                var said = Run("tap H", "walk 0 0 -200", "click", "frames 1");
+                Assert.Contains("> The held grid is outside the loaded area (206 m away); move closer to place it", said);
+                Assert.Empty(Game.Built());
+            }
+            finally
+            {
+                ModConfig.HoldReach.Value = reach;
+            }
+        }
+
+        [Fact]
         public void J13_Preview_OneGhostPerExtraCellBlockedOnesHighlightedOutlineWhenBig()
         {
             Run(Grid(1, 2));
