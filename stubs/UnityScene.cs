@@ -290,7 +290,7 @@ namespace UnityEngine
         public static bool Busy => Routines.Count > 0;
 
         private static List<MonoBehaviour> Behaviours() => GameObject.All.ToArray()
-            .Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList()
+            .Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>())
             .Where(b => b.enabled && !b.destroyed).ToList();
     }
 
