@@ -98,6 +98,8 @@ namespace SmartBuild {
                     Wheel.Discard();
                     BlueprintSession.Clear();
                     BlueprintPlacer.Disarm();
+                    // An R press that takes the hammer out is not the holster tap.
+                    RotationAdjusted = _rotateHeldLast = Keys.Held(ModConfig.KeyRotation.Value);
                     return;
                 }
                 if (UiBlocking()) {

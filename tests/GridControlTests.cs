@@ -78,9 +78,13 @@ namespace SmartBuild.Tests
         }
 
         [Fact]
-        public void J8_Holster_CleanRTapHolstersButRHeldToAdjustDoesNot()
+        public void J8_Holster_CleanRTapHolstersButRHeldToAdjustOrToTakeItOutDoesNot()
         {
             Run("hold R", "tap UpArrow", "release R", "frames 1");
+            Assert.Contains(Run("screen"), line => line.StartsWith("Player: Smart Hammer"));
+            Run("tap R", "frames 1");
+            Assert.Contains(Run("screen"), line => line.StartsWith("Player: hands empty"));
+            Run("hold R", "frames 3", "release R", "frames 1");
             Assert.Contains(Run("screen"), line => line.StartsWith("Player: Smart Hammer"));
             Run("tap R", "frames 1");
             Assert.Contains(Run("screen"), line => line.StartsWith("Player: hands empty"));
