@@ -98,11 +98,17 @@ namespace SmartBuild.Tests
         }
 
         [Fact]
-        public void J19_PlaceBlueprint_ReportsAMissingPiece()
+        public void J19_PlaceBlueprint_ReportsAMissingPieceOnceAndBuildsNothing()
         {
-            var said = Run("select Relic", "aim 0 0 6", "click", "frames 2");
-            Assert.Contains(said, line => line.StartsWith("> Missing piece: ancient_altar"));
+            var said = Run("select Relic", "aim 0 0 6", "frames 3");
+            Assert.Single(said, line => line.StartsWith("> Missing piece: ancient_altar"));
+            said = Run("click", "frames 2");
+            Run(Grid(2, 1));
+            said.AddRange(Run("click", "frames 2"));
+            Assert.Equal(2, said.Count(line => line.StartsWith("> Missing piece: ancient_altar")));
             Assert.Empty(Game.Built());
+            Assert.Equal(100, Game.Count("$item_wood"));
+            Assert.Equal(20, Game.Count("$item_stone"));
         }
 
         [Fact]

@@ -32,6 +32,7 @@ namespace SmartBuild
         private static bool _anchorBlocked;
 
         private static Blueprint _bpMeasured;
+        private static Blueprint _bpMissing;        // armed but a piece is missing: reported once, placing reports again
         private static Dictionary<string, Piece> _bpPieces;
         private static Dictionary<string, PieceBounds> _bpBounds;
         private static Vector3 _bpMin;
@@ -152,6 +153,7 @@ namespace SmartBuild
         {
             if (BlueprintPlacer.Active != null) { UpdateBlueprint(player); return; }
             HideBlueprintClones();
+            _bpMissing = null;
 
             GameObject ghost = player.m_placementGhost;
             Piece source = ghost != null ? ghost.GetComponent<Piece>() : null;
@@ -248,6 +250,7 @@ namespace SmartBuild
             // A newly armed blueprint is measured once.
             if (!ReferenceEquals(bp, _bpMeasured))
             {
+                if (ReferenceEquals(bp, _bpMissing)) return;
                 _bpMeasured = null;
                 if (BlueprintPlacer.TryMeasure(player, bp, out _bpPieces, out _bpBounds, out string missing))
                 {
@@ -258,7 +261,7 @@ namespace SmartBuild
                 else
                 {
                     GameApi.Message(player, "Missing piece: " + missing + " (this blueprint needs a mod that isn't loaded)");
-                    BlueprintPlacer.Disarm();
+                    _bpMissing = bp;
                     HideBlueprintClones();
                     return;
                 }
