@@ -17,8 +17,8 @@ namespace SmartBuild.Example
 {
     /// <summary>
     /// The host's part, as the game and BepInEx play it: makes the stand-in world, loads the plug-in,
-    /// spawns the player with the Smart Hammer, and turns typed commands into the player's keys,
-    /// clicks and looks. Every command runs one frame unless it says otherwise.
+    /// spawns the player with the Smart Hammer, runs the first frame, and turns typed commands into the
+    /// player's keys, clicks and looks. Every command runs one frame unless it says otherwise.
     /// </summary>
     public sealed class Host
     {
@@ -50,6 +50,7 @@ namespace SmartBuild.Example
             Player = World.SpawnPlayer();
             var hammer = Player.GetInventory().AddItem("SmartHammer", 1, 1, 0, 0L, "");
             Player.EquipItem(hammer);
+            Frame();
         }
 
         public void Run(string line)
@@ -179,7 +180,7 @@ namespace SmartBuild.Example
             var hud = Hud.instance;
             _print("Build HUD: " + hud.m_buildSelection.text + " | " + string.Join(", ", hud.m_requirementItems
                 .Where(r => r.activeSelf).Select(r => r.GetComponent<Text>().text)));
-            _print("Mouse: " + (GUIManager.InputBlocked ? "free" : "held by the game"));
+            _print("Mouse: " + (Cursor.lockState == CursorLockMode.None ? "free" : "held by the game"));
             var window = Window();
             if (window != null)
                 _print("Window: " + string.Join(" | ", window.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<Text>().text)));

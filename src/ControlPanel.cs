@@ -67,7 +67,7 @@ namespace SmartBuild
 
             bool open = !_window.activeSelf;
             _window.SetActive(open);
-            GUIManager.BlockInput(open);
+            GameApi.FreeMouse(open);
             if (open) Refresh();
         }
 
@@ -75,7 +75,7 @@ namespace SmartBuild
         {
             if (!IsOpen) return;
             _window.SetActive(false);
-            GUIManager.BlockInput(false);
+            GameApi.FreeMouse(false);
         }
 
         // Brings every field up to date with the shared state. Cheap enough to call every frame.

@@ -36,7 +36,7 @@ namespace SmartBuild
                 ControlPanel.Close();
                 _window.transform.SetAsLastSibling();
                 _window.SetActive(true);
-                GUIManager.BlockInput(true);
+                GameApi.FreeMouse(true);
             }
             catch (System.Exception exception)
             {
@@ -51,7 +51,7 @@ namespace SmartBuild
                 return;
             }
             _window.SetActive(false);
-            GUIManager.BlockInput(false);
+            GameApi.FreeMouse(false);
             ClosedFrame = Time.frameCount;
         }
 

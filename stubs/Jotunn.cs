@@ -162,9 +162,6 @@ namespace Jotunn.Managers
         public static GameObject CustomGUIFront { get; private set; }
         public static event Action OnCustomGUIAvailable;
 
-        /// <summary>The stand-in's own: whether BlockInput has freed the mouse.</summary>
-        public static bool InputBlocked { get; private set; }
-
         public Font AveriaSerif { get; } = new Font();
         public Font AveriaSerifBold { get; } = new Font();
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f);
@@ -175,8 +172,6 @@ namespace Jotunn.Managers
             CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform));
             OnCustomGUIAvailable?.Invoke();
         }
-
-        public static void BlockInput(bool state) => InputBlocked = state;
 
         private static GameObject Element(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
         {

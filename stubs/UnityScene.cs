@@ -1,5 +1,5 @@
 // Stand-in for Unity's scene (UnityEngine): objects, components, transforms, Instantiate and
-// Destroy, the player loop with coroutines, physics raycasts, the camera, IMGUI labels and
+// Destroy, the player loop with coroutines, physics raycasts, the camera, the cursor, IMGUI labels and
 // textures. PlayerLoop.RunFrame is the stand-in's own entry: the host calls it once a frame.
 using System;
 using System.Collections;
@@ -306,6 +306,14 @@ namespace UnityEngine
             frameCount++;
             time += PlayerLoop.FrameTime;
         }
+    }
+
+    public enum CursorLockMode { None, Locked }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
     }
 
     public static class Screen

@@ -607,11 +607,23 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_distance = 4f;
+    public bool m_mouseCapture = true;
 
     private void Awake() => instance = this;
 
-    // The wheel zooms the camera.
-    private void Update() => m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), 1f, 8f);
+    // The game holds the mouse (locked and hidden) while it captures it; else it is free.
+    public void UpdateMouseCapture()
+    {
+        Cursor.lockState = m_mouseCapture ? CursorLockMode.Locked : CursorLockMode.None;
+        Cursor.visible = !m_mouseCapture;
+    }
+
+    // The wheel zooms the camera; the mouse capture is applied every frame.
+    private void Update()
+    {
+        m_distance = Mathf.Clamp(m_distance - ZInput.GetMouseScrollWheel(), 1f, 8f);
+        UpdateMouseCapture();
+    }
 }
 
 public static class Menu

@@ -141,8 +141,14 @@ namespace SmartBuild.Tests
             Run("select stone_wall");
             Run(Grid(2, 1));
             Run("click", "frames 2", "aim -2 0 4");
-            var said = Run("tap J", "tap J", "tap J", "screen");
+            var said = Run("tap J", "tap J", "tap J", "frames 3", "screen");
             Assert.Contains(said, line => line.StartsWith("> Designer box set down: 2 pieces inside"));
+            Assert.Contains("Window: Save... | Discard | Turn off | Resize | Cancel", said);
+            Assert.Contains("Mouse: free", said);
+            Assert.False(GameCamera.instance.m_mouseCapture);
+            Assert.Contains("Mouse: held by the game", Run("panel Cancel", "screen"));
+            Assert.True(GameCamera.instance.m_mouseCapture);
+            said = Run("tap J", "screen");
             Assert.Contains("Window: Save... | Discard | Turn off | Resize | Cancel", said);
             said = Run("tap Escape", "screen");
             Assert.Contains(said, line => line.StartsWith("Player:") && line.EndsWith("menu closed"));

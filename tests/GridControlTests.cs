@@ -170,12 +170,14 @@ namespace SmartBuild.Tests
         }
 
         [Fact]
-        public void J15_Panel_OpeningFreesTheMouseAndClosingTakesItBack()
+        public void J15_Panel_StaysOpenWithTheMouseFreeAndClosingGivesItBack()
         {
-            Assert.Contains("Mouse: free", Run("tap K", "screen"));
-            Assert.True(GUIManager.InputBlocked);
+            var said = Run("tap K", "frames 3", "screen");
+            Assert.Contains("Mouse: free", said);
+            Assert.Contains(said, line => line.StartsWith("Window: "));
+            Assert.False(GameCamera.instance.m_mouseCapture);
             Assert.Contains("Mouse: held by the game", Run("tap K", "screen"));
-            Assert.False(GUIManager.InputBlocked);
+            Assert.True(GameCamera.instance.m_mouseCapture);
         }
     }
 }

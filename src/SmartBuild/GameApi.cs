@@ -136,6 +136,20 @@ namespace SmartBuild
             Safe.Run(() => player.HideHandItems(false, true), "Humanoid.HideHandItems");
         }
 
+        // Frees the mouse for a SmartBuild window, or hands it back to the game camera's capture.
+        public static void FreeMouse(bool free)
+        {
+            Safe.Run(() =>
+            {
+                if (GameCamera.instance == null)
+                {
+                    return;
+                }
+                GameCamera.instance.m_mouseCapture = !free;
+                GameCamera.instance.UpdateMouseCapture();
+            }, "GameCamera.UpdateMouseCapture");
+        }
+
         // Shows a message to the player, falling back to the log where there is no player.
         public static void Message(Player player, string text)
         {
