@@ -483,16 +483,22 @@ public class Player : Humanoid
 
     public bool InPlaceMode() => m_buildPieces != null;
     public Piece GetSelectedPiece() => m_buildPieces?.GetSelectedPiece();
-    public bool SetSelectedPiece(Piece piece) => m_buildPieces != null && m_buildPieces.SetSelected(piece.gameObject);
+
+    public bool SetSelectedPiece(Piece piece)
+    {
+        if (m_buildPieces == null || !m_buildPieces.SetSelected(piece.gameObject)) return false;
+        SetupPlacementGhost();
+        return true;
+    }
+
     public PieceTable GetBuildTool() => m_buildPieces;
     public bool NoCostCheat() => m_noPlacementCost;
     public bool IsPieceAvailable(Piece piece) => m_buildPieces != null && m_buildPieces.m_pieces.Contains(piece.gameObject);
     public bool CheckCanRemovePiece(Piece piece) => true;
     public PlacementStatus GetPlacementStatus() => m_placementStatus;
 
-    // The ghost of the selected piece at the point looked at, snapped to a snap point nearby.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdatePlacementGhost(bool flashGuardStone)
+    // The ghost of the selected piece, set up at once when the selection changes.
+    private void SetupPlacementGhost()
     {
         GameObject selected = m_buildPieces?.GetSelectedPrefab();
         if (selected != null && selected.GetComponent<Piece>().m_repairPiece) selected = null; // the repair tool has no ghost
@@ -512,6 +518,14 @@ public class Player : Humanoid
                 if ((m_placeRayMask & 1 << collider.gameObject.layer) == 0) collider.enabled = false;
             foreach (var t in m_placementGhost.GetComponentsInChildren<Transform>()) t.gameObject.layer = LayerMask.NameToLayer("ghost");
         }
+    }
+
+    // The ghost of the selected piece at the point looked at, snapped to a snap point nearby.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        SetupPlacementGhost();
+        if (m_placementGhost == null) return;
         Vector3 point = m_lookPoint;
         var snaps = new List<Transform>();
         Piece.GetSnapPoints(point, 0.5f, snaps, new List<Piece>());

@@ -54,7 +54,7 @@ public static class World
         repair.m_name = "$piece_repair";
         repair.m_repairPiece = true;
         table.m_pieces.Add(repair.gameObject);
-        table.m_pieces.Add(Piece("wood_floor", "$piece_woodfloor", new Vector3(0f, -0.1f, 0f), new Vector3(2f, 0.2f, 2f),
+        table.m_pieces.Add(Piece("wood_floor", "$piece_woodfloor", Vector3.zero, new Vector3(2f, 0.2f, 2f),
             new[] { new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(-1f, 0f, 1f), new Vector3(1f, 0f, 1f) },
             (wood, 1)).gameObject);
         var wall = Piece("stone_wall", "$piece_stonewall", new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.2f),

@@ -138,11 +138,13 @@ namespace SmartBuild.Tests
         [Fact]
         public void J22_DesignerBox_SetsDownOffersThePromptAndSavesWhatIsInside()
         {
-            Run("select stone_wall");
+            Run(Grid(3, 2));
+            Run("click", "frames 2", "select stone_wall", "aim 0 0 10");
             Run(Grid(2, 1));
-            Run("click", "frames 2", "aim -2 0 4");
-            var said = Run("tap J", "tap J", "tap J", "frames 3", "screen");
-            Assert.Contains(said, line => line.StartsWith("> Designer box set down: 2 pieces inside"));
+            Run("click", "frames 2", "aim -1 0 5");
+            Assert.Contains(Run("tap J"), line => line.StartsWith("> Designer box: aim where its corner goes"));
+            var said = Run("tap J", "tap J", "frames 3", "screen");
+            Assert.Contains(said, line => line.StartsWith("> Designer box set down: 8 pieces inside"));
             Assert.Contains("Window: Save... | Discard | Turn off | Resize | Cancel", said);
             Assert.Contains("Mouse: free", said);
             Assert.False(GameCamera.instance.m_mouseCapture);
@@ -154,7 +156,7 @@ namespace SmartBuild.Tests
             Assert.Contains(said, line => line.StartsWith("Player:") && line.EndsWith("menu closed"));
             Assert.DoesNotContain(said, line => line.StartsWith("Window:"));
             said = Run("tap J", "panel Save...", "type Boxed");
-            Assert.Contains("> Saved blueprint 'Boxed' (2 pieces)", said);
+            Assert.Contains("> Saved blueprint 'Boxed' (8 pieces)", said);
         }
 
         [Fact]
