@@ -103,13 +103,20 @@ namespace SmartBuild.Example
                     break;
                 case "field":
                     string[] parts = rest.Split(' ', 2);
-                    var field = Window()?.GetComponentsInChildren<InputField>()[int.Parse(parts[0]) - 1];
+                    var field = Widget<InputField>(parts[0]);
+                    if (field == null) break;
                     field.text = parts.Length > 1 ? parts[1] : "";
                     field.onEndEdit.Invoke(field.text);
                     break;
                 case "toggle":
-                    var toggle = Window()?.GetComponentsInChildren<Toggle>()[int.Parse(rest) - 1];
-                    toggle.isOn = !toggle.isOn;
+                    var toggle = Widget<Toggle>(rest);
+                    if (toggle != null) toggle.isOn = !toggle.isOn;
+                    break;
+                case "equip":
+                    var carried = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == rest)
+                        ?? Player.GetInventory().AddItem(rest, 1, 1, 0, 0L, "");
+                    if (carried == null) _print("No item '" + rest + "' in the game");
+                    else Player.EquipItem(carried);
                     break;
                 case "type": TextInput.instance.Submit(rest); break;
                 case "yes": (UnifiedPopup.Current as YesNoPopup)?.m_yes(); break;
@@ -158,6 +165,17 @@ namespace SmartBuild.Example
         private static GameObject Window() => GUIManager.CustomGUIFront.GetComponentsInChildren<Transform>()
             .Select(t => t.gameObject).FirstOrDefault(g => g.name == "SmartBuildDesignerPrompt" || g.name == "SmartBuildPanel");
 
+        // The N-th field or toggle of the window on screen, or null with a line saying why.
+        private T Widget<T>(string number) where T : Component
+        {
+            var widgets = Window()?.GetComponentsInChildren<T>();
+            int n = int.Parse(number);
+            if (widgets == null) _print("No window on screen");
+            else if (n < 1 || n > widgets.Length) _print("No " + typeof(T).Name + " " + n + " in the window");
+            else return widgets[n - 1];
+            return null;
+        }
+
         private void Pieces()
         {
             var pieces = ZNetScene.instance.BuiltPieces().Where(p => p.m_creator == Player.GetPlayerID()).ToList();
@@ -183,7 +201,16 @@ namespace SmartBuild.Example
             _print("Mouse: " + (Cursor.lockState == CursorLockMode.None ? "free" : "held by the game"));
             var window = Window();
             if (window != null)
+            {
                 _print("Window: " + string.Join(" | ", window.GetComponentsInChildren<Button>().Select(b => b.GetComponentInChildren<Text>().text)));
+                // Its labels, fields and toggles in order, each field and toggle with the number 'field' and 'toggle' take.
+                int fields = 0, toggles = 0;
+                _print("Contents: " + string.Join(" | ", window.GetComponentsInChildren<Component>().Select(c =>
+                    c is InputField field ? "field " + ++fields + " [" + field.text + "]"
+                    : c is Toggle toggle ? "toggle " + ++toggles + (toggle.isOn ? " [on] " : " [off] ") + toggle.GetComponentInChildren<Text>().text
+                    : c is Text label && label.text != "" && label.GetComponentInParent<Button>() == null && label.GetComponentInParent<Toggle>() == null ? label.text
+                    : null).Where(text => text != null)));
+            }
             if (UnifiedPopup.Current is YesNoPopup popup) _print("Popup: " + popup.m_header + ": " + popup.m_text);
             if (TextInput.IsVisible()) _print("Text prompt: " + TextInput.instance.m_topic);
             _print("Player: " + (Player.RightItem != null ? Localization.instance.Localize(Player.RightItem.m_shared.m_name) : "hands empty")

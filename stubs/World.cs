@@ -38,6 +38,7 @@ public static class World
         var words = Localization.instance.m_words;
         words["$item_wood"] = "Wood";
         words["$item_stone"] = "Stone";
+        words["$item_hammer"] = "Hammer";
         words["$piece_woodfloor"] = "Wood floor";
         words["$piece_stonewall"] = "Stone wall";
         words["$piece_repair"] = "Repair";

@@ -71,7 +71,6 @@ namespace SmartBuild.Tests
             GridHold.Release();
             GridState.ResetAll();
             foreach (var piece in Built()) Object.Destroy(piece.gameObject);
-            if (Player.RightItem == null) Player.ShowHandItems();
             var inventory = Player.GetInventory();
             inventory.RemoveItem("$item_wood", Count("$item_wood"));
             inventory.RemoveItem("$item_stone", Count("$item_stone"));
@@ -81,7 +80,7 @@ namespace SmartBuild.Tests
             Player.m_guardianPowerUses = 0;
             Player.m_placeRotation = 0;
             Player.transform.position = Vector3.zero;
-            Run("select wood_floor", "aim 0 0 6", "frames 2");
+            Run("equip SmartHammer", "select wood_floor", "aim 0 0 6", "frames 2");
         }
     }
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace SmartBuild.Tests
@@ -159,12 +158,11 @@ namespace SmartBuild.Tests
         [Fact]
         public void J15_Panel_FieldsWriteTheirSettingsAndItsButtonsWork()
         {
+            Assert.Contains("No window on screen", Run("field 1 5"));
             Run("tap K", "field 1 4", "field 4 50");
             Assert.Contains("X 4  Y 1  Z 1  |  gap 12 / 0 / 0 m", Readout());
-            var fields = GUIManager.CustomGUIFront.GetComponentsInChildren<InputField>();
-            Assert.Equal("12", fields[3].text);
-            Run("panel Reset");
-            Assert.Equal("1", fields[0].text);
+            Assert.Contains(Run("screen"), line => line.Contains("Width (X) | field 1 [4]") && line.Contains("| field 4 [12] |"));
+            Assert.Contains(Run("panel Reset", "screen"), line => line.Contains("Width (X) | field 1 [1]"));
             Run("panel Close");
             Assert.DoesNotContain(Run("screen"), line => line.StartsWith("Window: "));
         }

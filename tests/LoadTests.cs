@@ -28,6 +28,11 @@ namespace SmartBuild.Tests
             Assert.All(vanilla, piece => Assert.Contains(piece, smart));
             Assert.Equal(BlueprintLibrary.All.Count, smart.Count - vanilla.Count);
             Assert.DoesNotContain(vanilla, piece => piece.name.StartsWith("SmartBuildBP_"));
+            Assert.Contains("No piece 'Pair' in the build menu", Run("equip Hammer", "select Pair"));
+            Run("select wood_floor", "aim 0 0 6");
+            Run(Grid(3, 1));
+            Run("click", "frames 2");
+            Assert.Single(Game.Built());
         }
 
         [Fact]
