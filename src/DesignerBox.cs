@@ -113,10 +113,10 @@ namespace SmartBuild
                     result.Add(id);
                 }
             }
-            // Selected ids the scan did not find are kept at the end.
+            // Selected ids the scan did not find are kept at the end, unless the box found them last time.
             foreach (int id in current)
             {
-                if (seen.Add(id))
+                if (!boxLast.Contains(id) && seen.Add(id))
                 {
                     result.Add(id);
                 }

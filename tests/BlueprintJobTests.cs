@@ -157,6 +157,11 @@ namespace SmartBuild.Tests
             Assert.DoesNotContain(said, line => line.StartsWith("Window:"));
             said = Run("tap J", "panel Save...", "type Boxed");
             Assert.Contains("> Saved blueprint 'Boxed' (8 pieces)", said);
+            // Shrunk over four floors, the box lets go of the pieces it no longer covers.
+            Run("frames 30", "tap J", "panel Resize", "hold LeftShift", "hold X", "tap DownArrow", "release X",
+                "hold Z", "tap DownArrow", "release Z", "release LeftShift", "tap J", "frames 30");
+            Assert.Equal(4, Game.Built().Count(piece => !Glow(piece).Equals(Color.clear)));
+            Assert.Contains("> Saved blueprint 'Corner' (4 pieces)", Run("tap J", "panel Save...", "type Corner"));
         }
 
         [Fact]

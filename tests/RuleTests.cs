@@ -336,6 +336,8 @@ namespace SmartBuild.Tests
             var fourth = DesignerBox.MergeSelection(new[] { 1, 3, 4, 9, 2 }, new[] { 1, 3, 4 }, excluded, new[] { 1, 2, 3, 4 });
             Assert.Equal(new[] { 1, 2, 3, 4, 9 }, fourth);
             Assert.Empty(excluded);
+            // The box shrinks off 3 and 4: they leave, 9 selected by hand stays.
+            Assert.Equal(new[] { 2, 1, 9 }, DesignerBox.MergeSelection(fourth, new[] { 1, 2, 3, 4 }, excluded, new[] { 2, 1 }));
         }
 
         // Box 4 x 4 x 5 with ticks every 2 m: x and y at 0, 2, 4; z at 0, 2, 4, 5. Points given in the box frame.

@@ -382,6 +382,10 @@ internal static class BlueprintSession
                 Selection.Add(id, preserved);
             }
         }
+        foreach (var id in selectionBefore.Keys)
+        {
+            if (!Selection.Contains(id) && Live.TryGetValue(id, out var dropped)) { Track(id, dropped, false); }
+        }
 
         return BoxLast.Count;
     }
