@@ -185,6 +185,8 @@ namespace SmartBuild.Tests
             GridState.AdjustSize(-1, 1, 0); // 99 x 11 x 100: over, so nothing changes
             GridState.SetSize(1, 11);
             Assert.Equal((100, 10, 100), (GridState.Cols, GridState.Layers, GridState.Rows));
+            GridState.SetPiecesPerCell(2); // two pieces a cell: over, so still one
+            Assert.Equal(1, GridState.PiecesPerCell);
         }
 
         [Fact]

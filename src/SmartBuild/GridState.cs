@@ -82,7 +82,11 @@ namespace SmartBuild
 
         public static void SetPiecesPerCell(int pieces)
         {
-            _piecesPerCell = Math.Max(1, pieces);
+            int next = Math.Max(1, pieces);
+            if ((long)Cells * next > ModConfig.MaxCells.Value)
+                return;
+
+            _piecesPerCell = next;
         }
 
         /// <summary>
