@@ -199,15 +199,15 @@ namespace SmartBuild
 
                 var blocked = 0;
                 var checkedCount = 0;
-                for (var r = 0; r < copies; r++)
+                for (var copy = 0; copy < copies; copy++)
                 {
-                    repeats.Pose(anchor, rot, r, out var copyPos, out var copyRot);
+                    repeats.Pose(anchor, rot, copy, out var copyPos, out var copyRot);
                     var shift = anchorGround.HasValue
                         ? GameApi.TerrainShift(anchorGround.Value, copyPos) : 0f;
 
-                    for (var oi = 0; oi < itemsPerCopy; oi++)
+                    for (var orderIndex = 0; orderIndex < itemsPerCopy; orderIndex++)
                     {
-                        var index = order[oi];
+                        var index = order[orderIndex];
                         var prefab = blueprint.Items[index].Prefab;
                         blueprint.PoseOf(index, copyPos, copyRot, out var pos, out var orientation);
                         pos.y += shift;
@@ -266,7 +266,7 @@ namespace SmartBuild
                 var placedSinceYield = 0;
                 var perFrame = ModConfig.PlacePerFrame.Value;
 
-                for (var r = 0; r < copies && stopped == null; r++)
+                for (var copy = 0; copy < copies && stopped == null; copy++)
                 {
                     if (player == null || GameApi.IsDead(player))
                     {
@@ -274,7 +274,7 @@ namespace SmartBuild
                         break;
                     }
 
-                    repeats.Pose(anchor, rot, r, out var copyPos, out var copyRot);
+                    repeats.Pose(anchor, rot, copy, out var copyPos, out var copyRot);
 
                     foreach (var count in perCopyCounts)
                     {
@@ -306,14 +306,14 @@ namespace SmartBuild
                     PlacementHistory.EnterCaptureWindow();
                     try
                     {
-                        for (var oi = 0; oi < itemsPerCopy; oi++)
+                        for (var orderIndex = 0; orderIndex < itemsPerCopy; orderIndex++)
                         {
-                            var index = order[oi];
+                            var index = order[orderIndex];
                             var prefab = blueprint.Items[index].Prefab;
                             blueprint.PoseOf(index, copyPos, copyRot, out var pos, out var orientation);
                             pos.y += copyShift;
 
-                            GameApi.PlacePiece(player, pieces[prefab], pos, orientation, r == 0 && oi == 0, cheated);
+                            GameApi.PlacePiece(player, pieces[prefab], pos, orientation, copy == 0 && orderIndex == 0, cheated);
                             placedSinceYield++;
                         }
                     }

@@ -570,14 +570,14 @@ namespace SmartBuild
             float rowTop = y;
             float centerY = rowTop - RowHeight / 2f;
 
-            float centerX = Pad;
-            AddButton(minus, centerX, centerY, SmallButton, SmallButton, onMinus);
-            centerX += SmallButton + 6f;
-            var field = AddInputField(centerX, centerY, FieldWidth, SmallButton);
+            float x = Pad;
+            AddButton(minus, x, centerY, SmallButton, SmallButton, onMinus);
+            x += SmallButton + 6f;
+            var field = AddInputField(x, centerY, FieldWidth, SmallButton);
             _fields.Add(field);
             field.onEndEdit.AddListener(text => onCommit(text));
-            centerX += FieldWidth + 6f;
-            AddButton(plus, centerX, centerY, SmallButton, SmallButton, onPlus);
+            x += FieldWidth + 6f;
+            AddButton(plus, x, centerY, SmallButton, SmallButton, onPlus);
 
             y -= RowHeight + RowGap;
             return field;

@@ -183,8 +183,8 @@ namespace SmartBuild
                             {
                                 continue;
                             }
-                            var ring = new Vector3(ticks[0][index[0]], ticks[1][index[1]], ticks[2][index[2]]);
-                            result.Add(Corner + rotation * ring);
+                            var facePoint = new Vector3(ticks[0][index[0]], ticks[1][index[1]], ticks[2][index[2]]);
+                            result.Add(Corner + rotation * facePoint);
                         }
                     }
                 }

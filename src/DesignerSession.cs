@@ -404,9 +404,9 @@ namespace SmartBuild
             int needed = Mathf.Min(magnets.Count, MaxSnapPoints);
             while (SnapPool.Count < needed)
             {
-                Transform point2 = new GameObject("designer box").transform;
-                point2.SetParent(_snapRoot.transform, false);
-                SnapPool.Add(point2);
+                Transform snapPoint = new GameObject("designer box").transform;
+                snapPoint.SetParent(_snapRoot.transform, false);
+                SnapPool.Add(snapPoint);
             }
             for (int i = 0; i < needed; i++)
             {

@@ -36,12 +36,12 @@ namespace SmartBuild
                 }
                 Bounds bounds = mesh.sharedMesh.bounds;
                 // The child's own matrix, so offset children land where their mesh draws.
-                Matrix4x4 toGhost = mesh.transform.localToWorldMatrix;
+                Matrix4x4 toWorld = mesh.transform.localToWorldMatrix;
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 corner = bounds.center + Vector3.Scale(bounds.extents, new Vector3(
                         (i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    Vector3 local = ghost.transform.InverseTransformPoint(toGhost.MultiplyPoint3x4(corner));
+                    Vector3 local = ghost.transform.InverseTransformPoint(toWorld.MultiplyPoint3x4(corner));
                     footprint.MinX = Mathf.Min(footprint.MinX, local.x);
                     footprint.MaxX = Mathf.Max(footprint.MaxX, local.x);
                     footprint.MinY = Mathf.Min(footprint.MinY, local.y);

@@ -115,59 +115,44 @@ namespace SmartBuild
         public void Pose(Vector3 anchor, Quaternion rotation, int index, out Vector3 position,
             out Quaternion cellRotation)
         {
-            Vector3 offset;
-            Quaternion turn;
-            Cell(index, out offset, out turn);
+            Cell(index, out Vector3 offset, out Quaternion turn);
             position = anchor + rotation * offset;
             cellRotation = rotation * turn;
         }
 
         public void Cell(int index, out Vector3 offset, out Quaternion turn)
         {
-            int k;
-            int rk;
-            int lk;
-            int col;
-            int row;
-            int layer;
-            Indices(index, out k, out rk, out lk, out col, out row, out layer);
+            Indices(index, out int colIndex, out int rowIndex, out int layerIndex, out int col, out int row, out int layer);
             var lift = new Vector3(_shape.StaggerX * row + _shape.StaggerY * layer,
                 _shape.StaggerColumnY * col + _shape.StaggerRowY * row,
                 _shape.StaggerZ * col + _shape.StaggerLayerZ * layer);
-            var colTurn = _colTurn[k];
-            var rowTurn = _rowTurn[rk];
-            turn = colTurn * rowTurn * _layerTurn[lk];
-            offset = _colOffset[k] + colTurn * (_rowOffset[rk] + rowTurn * (_layerOffset[lk] + lift));
+            var colTurn = _colTurn[colIndex];
+            var rowTurn = _rowTurn[rowIndex];
+            turn = colTurn * rowTurn * _layerTurn[layerIndex];
+            offset = _colOffset[colIndex] + colTurn * (_rowOffset[rowIndex] + rowTurn * (_layerOffset[layerIndex] + lift));
         }
 
         // The cell's offset with its turn given as a yaw summed from the signed indices.
         public void Cell(int index, out Vector3 offset, out float yaw)
         {
-            Quaternion turn;
-            Cell(index, out offset, out turn);
-            int k;
-            int rk;
-            int lk;
-            int col;
-            int row;
-            int layer;
-            Indices(index, out col, out row, out layer, out k, out rk, out lk);
-            yaw = k * _shape.ColumnTurn.y + rk * _shape.RowTurn.y + lk * _shape.LayerTurn.y;
+            Cell(index, out offset, out Quaternion _);
+            Indices(index, out _, out _, out _, out int col, out int row, out int layer);
+            yaw = col * _shape.ColumnTurn.y + row * _shape.RowTurn.y + layer * _shape.LayerTurn.y;
         }
 
         // Unpacks an index into its unsigned column, row and layer positions, and the same positions signed by
         // the direction of each count.
-        private void Indices(int index, out int k, out int rk, out int lk, out int col, out int row,
+        private void Indices(int index, out int colIndex, out int rowIndex, out int layerIndex, out int col, out int row,
             out int layer)
         {
-            var count = Math.Abs(Cols);
+            var width = Math.Abs(Cols);
             var depth = Math.Abs(Rows);
-            k = index % count;
-            rk = (index / count) % depth;
-            lk = index / (count * depth);
-            col = k * Math.Sign(Cols);
-            row = rk * Math.Sign(Rows);
-            layer = lk * Math.Sign(Layers);
+            colIndex = index % width;
+            rowIndex = (index / width) % depth;
+            layerIndex = index / (width * depth);
+            col = colIndex * Math.Sign(Cols);
+            row = rowIndex * Math.Sign(Rows);
+            layer = layerIndex * Math.Sign(Layers);
         }
     }
 }

@@ -212,13 +212,13 @@ namespace SmartBuild
             }
 
             // Ground height under the anchor, taken once per frame; each clone follows the terrain relative to it.
-            float? anchorDip = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : (float?)null;
+            float? anchorGround = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : (float?)null;
 
             // One transform write per clone per frame.
             for (int i = 0; i < Clones.Count; i++)
             {
                 Layout.Pose(anchor, rot, i + 1, out Vector3 pos, out Quaternion q);
-                if (anchorDip.HasValue) pos = GameApi.FollowTerrain(anchorDip.Value, pos);
+                if (anchorGround.HasValue) pos = GameApi.FollowTerrain(anchorGround.Value, pos);
                 Clones[i].transform.SetPositionAndRotation(pos, q);
             }
 
@@ -286,7 +286,7 @@ namespace SmartBuild
             Vector3 anchor = ghost.transform.position;
             Quaternion ghostRot = BlueprintPlacer.AnchorRotation(ghost);
 
-            float? anchorDip = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : (float?)null;
+            float? anchorGround = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : (float?)null;
             int shiftedCopy = -1;
             float copyShift = 0f;
             for (int i = 0; i < BpClones.Count; i++)
@@ -294,9 +294,9 @@ namespace SmartBuild
                 int copy = i / itemsPerCopy, item = i % itemsPerCopy;
                 repeats.Pose(anchor, ghostRot, copy, out Vector3 copyPos, out Quaternion copyRot);
                 bp.PoseOf(item, copyPos, copyRot, out Vector3 pos, out Quaternion q);
-                if (anchorDip.HasValue)
+                if (anchorGround.HasValue)
                 {
-                    if (copy != shiftedCopy) { shiftedCopy = copy; copyShift = GameApi.TerrainShift(anchorDip.Value, copyPos); }
+                    if (copy != shiftedCopy) { shiftedCopy = copy; copyShift = GameApi.TerrainShift(anchorGround.Value, copyPos); }
                     pos.y += copyShift;                 // every item of a copy shares that copy's lift
                 }
                 BpClones[i].transform.SetPositionAndRotation(pos, q);
@@ -460,11 +460,11 @@ namespace SmartBuild
             if (GridState.HasTurn || GridState.HasStagger)
             {
                 int cols = System.Math.Abs(GridState.Cols), rows = System.Math.Abs(GridState.Rows), layers = System.Math.Abs(GridState.Layers);
-                int nextColumn = cols - 1;              // the last column, along X
-                int nextRow = (rows - 1) * cols;        // the last row, along Z
-                int nextLayer = (layers - 1) * cols * rows; // the same cell in the top layer
-                foreach (int layerOffset in layers > 1 ? new[] { 0, nextLayer } : new[] { 0 })
-                    foreach (int cell in new[] { 0, nextColumn, nextRow, nextRow + nextColumn })
+                int lastColumn = cols - 1;              // the last column, along X
+                int lastRow = (rows - 1) * cols;        // the last row, along Z
+                int lastLayer = (layers - 1) * cols * rows; // the same cell in the top layer
+                foreach (int layerOffset in layers > 1 ? new[] { 0, lastLayer } : new[] { 0 })
+                    foreach (int cell in new[] { 0, lastColumn, lastRow, lastRow + lastColumn })
                         DrawCellBox(cam, ghost, layerOffset + cell);
                 return;
             }
@@ -577,24 +577,24 @@ namespace SmartBuild
         /// </summary>
         internal static string[] LegendLines()
         {
-            string modPend = KeyName(ModConfig.KeyUp.Value) + " / " + KeyName(ModConfig.KeyDown.Value);
-            bool vertLegacy = ModConfig.KeyUp.Value == KeyCode.UpArrow && ModConfig.KeyDown.Value == KeyCode.DownArrow;
-            bool nudgeLegacy = ModConfig.KeyNudgeForward.Value == KeyCode.UpArrow && ModConfig.KeyNudgeBack.Value == KeyCode.DownArrow
+            string upDown = KeyName(ModConfig.KeyUp.Value) + " / " + KeyName(ModConfig.KeyDown.Value);
+            bool upDownArrows = ModConfig.KeyUp.Value == KeyCode.UpArrow && ModConfig.KeyDown.Value == KeyCode.DownArrow;
+            bool nudgeArrows = ModConfig.KeyNudgeForward.Value == KeyCode.UpArrow && ModConfig.KeyNudgeBack.Value == KeyCode.DownArrow
                 && ModConfig.KeyNudgeLeft.Value == KeyCode.LeftArrow && ModConfig.KeyNudgeRight.Value == KeyCode.RightArrow;
-            string nudgeKeys = (nudgeLegacy ? "Arrow keys" :
+            string nudgeKeys = (nudgeArrows ? "Arrow keys" :
                 KeyName(ModConfig.KeyNudgeForward.Value) + " / " + KeyName(ModConfig.KeyNudgeBack.Value) + " / " +
                 KeyName(ModConfig.KeyNudgeLeft.Value) + " / " + KeyName(ModConfig.KeyNudgeRight.Value))
                 + " / " + KeyName(ModConfig.KeyNudgeRaise.Value) + " / " + KeyName(ModConfig.KeyNudgeLower.Value);
             return new[]
             {
-                (vertLegacy ? "Up / Down = the Up and Down arrow keys, or the mouse wheel" : modPend + " (or the mouse wheel) change the held setting"),
-                KeyName(ModConfig.AxisX.Value) + " + " + modPend + "    width (X)",
-                KeyName(ModConfig.AxisX.Value) + " + " + KeyName(ModConfig.AxisZ.Value) + " + " + modPend + "    height (Y)",
-                KeyName(ModConfig.AxisZ.Value) + " + " + modPend + "    depth (Z)",
+                (upDownArrows ? "Up / Down = the Up and Down arrow keys, or the mouse wheel" : upDown + " (or the mouse wheel) change the held setting"),
+                KeyName(ModConfig.AxisX.Value) + " + " + upDown + "    width (X)",
+                KeyName(ModConfig.AxisX.Value) + " + " + KeyName(ModConfig.AxisZ.Value) + " + " + upDown + "    height (Y)",
+                KeyName(ModConfig.AxisZ.Value) + " + " + upDown + "    depth (Z)",
                 KeyName(ModConfig.GapModifier.Value) + " + width/depth/height keys    gap",
                 KeyName(ModConfig.KeyStagger.Value) + " + " + KeyName(ModConfig.AxisX.Value) + " / " + KeyName(ModConfig.AxisZ.Value) + " / both    stagger along X / Z / up (Y), whichever way the grid runs",
-                KeyName(ModConfig.KeyRotation.Value) + " + " + modPend + "    rotate each piece a bit more than the last: yaw (about green Y), pieces still meet flush",
-                KeyName(ModConfig.KeyRotation.Value) + " + " + KeyName(ModConfig.AxisX.Value) + " / " + KeyName(ModConfig.AxisZ.Value) + " + " + modPend + "    pitch (about red X) / roll (about blue Z), along whichever way the grid runs",
+                KeyName(ModConfig.KeyRotation.Value) + " + " + upDown + "    rotate each piece a bit more than the last: yaw (about green Y), pieces still meet flush",
+                KeyName(ModConfig.KeyRotation.Value) + " + " + KeyName(ModConfig.AxisX.Value) + " / " + KeyName(ModConfig.AxisZ.Value) + " + " + upDown + "    pitch (about red X) / roll (about blue Z), along whichever way the grid runs",
                 KeyName(ModConfig.KeyRotationAxis.Value) + "    choose which axis " + KeyName(ModConfig.KeyRotation.Value) + " turns: auto (whichever way the grid runs), columns (X), rows (Z), layers (Y)",
                 KeyName(ModConfig.GridModifier.Value) + " (tap)    switch R between turning each piece and tilting the whole grid (first piece included)",
                 KeyName(ModConfig.KeyHold.Value) + "    Hold (freeze / release)",

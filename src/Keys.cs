@@ -136,9 +136,9 @@ namespace SmartBuild
         private static bool HeldRaw(KeyCode key)
         {
             UnityEngine.InputSystem.Keyboard keyboard = UnityEngine.InputSystem.Keyboard.current;
-            if (keyboard != null && TryMap(key, out UnityEngine.InputSystem.Key isKey))
+            if (keyboard != null && TryMap(key, out UnityEngine.InputSystem.Key inputKey))
             {
-                return keyboard[isKey].isPressed;
+                return keyboard[inputKey].isPressed;
             }
 
             Resolve();
@@ -185,9 +185,9 @@ namespace SmartBuild
             try
             {
                 UnityEngine.InputSystem.Keyboard keyboard = UnityEngine.InputSystem.Keyboard.current;
-                if (keyboard != null && TryMap(key, out UnityEngine.InputSystem.Key isKey))
+                if (keyboard != null && TryMap(key, out UnityEngine.InputSystem.Key inputKey))
                 {
-                    return keyboard[isKey].wasPressedThisFrame;
+                    return keyboard[inputKey].wasPressedThisFrame;
                 }
 
                 Resolve();
