@@ -122,8 +122,7 @@ namespace SmartBuild
                     return;
                 }
 
-                var prefabName = stub.name;
-                BlueprintsByPrefabName.Remove(prefabName);
+                BlueprintsByPrefabName.Remove(stub.name);
 
                 if (SmartHammer.Table != null)
                 {
@@ -195,9 +194,8 @@ namespace SmartBuild
 
             if (bounds != null)
             {
-                IReadOnlyDictionary<string, PieceBounds> lookup = bounds;
                 var (min, max) = blueprint.LocalBounds(prefab =>
-                    lookup.TryGetValue(prefab, out var b) ? b : default);
+                    bounds.TryGetValue(prefab, out var b) ? b : default);
 
                 var size = max - min;
                 size = new Vector3(

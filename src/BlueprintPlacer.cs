@@ -195,7 +195,7 @@ namespace SmartBuild
 
                 // One ground height captured up front, so every copy is
                 // shifted relative to the anchor's.
-                float? anchorGround = followTerrain ? GameApi.GroundHeight(anchor) : default(float?);
+                float? anchorGround = followTerrain ? GameApi.GroundHeight(anchor) : null;
 
                 var blocked = 0;
                 var checkedCount = 0;

@@ -361,7 +361,7 @@ namespace SmartBuild
 
         private static string Capitalize(string text)
         {
-            return (string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text.Substring(1));
+            return string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text.Substring(1);
         }
 
         private static void NudgeClick(int right, int forward, int up)
@@ -377,9 +377,8 @@ namespace SmartBuild
 
         private static void AddTitle(ref float y, string text)
         {
-            float centerX = PanelWidth / 2f;
             var go = GUIManager.Instance.CreateText(text, _window.transform,
-                new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(centerX, y - 14f),
+                new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(PanelWidth / 2f, y - 14f),
                 GUIManager.Instance.AveriaSerifBold, 20, Color.white, true, Color.black, PanelWidth - Pad * 2f, 28f, false);
             go.GetComponent<Text>().alignment = TextAnchor.MiddleCenter;
             y -= 36f;
@@ -437,8 +436,7 @@ namespace SmartBuild
         // [-]  <field>  [+]
         private static InputField AddSizeRow(ref float y, string label, int axis)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
             AddCenteredText(label, Pad, centerY, LabelWidth, RowHeight, TextAnchor.MiddleLeft);
 
             float x = Pad + LabelWidth + 6f;
@@ -465,8 +463,7 @@ namespace SmartBuild
         // X / Y / Z fields on one row.
         private static InputField[] AddAxisRow(ref float y)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
 
             string[] names = { "X", "Y", "Z" };
             var fields = new InputField[3];
@@ -519,8 +516,7 @@ namespace SmartBuild
         private static InputField[] AddNamedFieldsRow(ref float y, string label, float nameWidth,
             params (string name, Action<float> set)[] fields)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
             AddCenteredText(label, Pad, centerY, LabelWidth, RowHeight, TextAnchor.MiddleLeft);
 
             float x = Pad + LabelWidth + 6f;
@@ -547,8 +543,7 @@ namespace SmartBuild
         private static InputField AddLabeledPlusMinusRow(ref float y, string label,
             Action onMinus, Action onPlus, Action<string> onCommit)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
             AddCenteredText(label, Pad, centerY, LabelWidth, RowHeight, TextAnchor.MiddleLeft);
 
             float x = Pad + LabelWidth + 6f;
@@ -567,8 +562,7 @@ namespace SmartBuild
         private static InputField AddPlusMinusRow(ref float y, string minus, string plus,
             Action onMinus, Action onPlus, Action<string> onCommit)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
 
             float x = Pad;
             AddButton(minus, x, centerY, SmallButton, SmallButton, onMinus);
@@ -586,8 +580,7 @@ namespace SmartBuild
         // A true/false switch with its label beside it.
         private static Toggle AddToggle(ref float y, string label, Action<bool> onChanged)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
 
             var go = GUIManager.Instance.CreateToggle(_window.transform, 22f, 22f);
             var rect = (RectTransform)go.transform;
@@ -617,8 +610,7 @@ namespace SmartBuild
         // Several buttons in a row, shared equally across the panel.
         private static void AddButtonRow(ref float y, params (string label, Action onClick)[] buttons)
         {
-            float rowTop = y;
-            float centerY = rowTop - RowHeight / 2f;
+            float centerY = y - RowHeight / 2f;
             float gap = 6f;
             float width = (PanelWidth - Pad * 2f - gap * (buttons.Length - 1)) / buttons.Length;
             float x = Pad;

@@ -86,11 +86,10 @@ namespace SmartBuild
             }
             foreach (var req in combined)
             {
-                var one = req;
-                var ok = Safe.Call(() => ProbeWith(player, host, new[] { one }), true, "Player.HaveRequirements");
+                var ok = Safe.Call(() => ProbeWith(player, host, new[] { req }), true, "Player.HaveRequirements");
                 if (!ok)
                 {
-                    return "Need " + one.m_amount + " " + GameApi.Localize(one.m_resItem.m_itemData.m_shared.m_name);
+                    return "Need " + req.m_amount + " " + GameApi.Localize(req.m_resItem.m_itemData.m_shared.m_name);
                 }
             }
             return "Not enough materials for this blueprint";

@@ -91,7 +91,7 @@ internal static class GridPlacer
         // The grid is taken in small chunks.
         PlacementHistory.BeginCapture(System.DateTime.UtcNow.Ticks);
         int perFrame = ModConfig.PlacePerFrame.Value;
-        string? stopped = null;
+        string stopped = null;
         bool cheated = player.NoCostCheat();
         for (int i = 0; i < total && stopped == null; i += perFrame)
         {

@@ -212,7 +212,7 @@ namespace SmartBuild
             }
 
             // Ground height under the anchor, taken once per frame; each clone follows the terrain relative to it.
-            float? anchorGround = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : (float?)null;
+            float? anchorGround = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : null;
 
             // One transform write per clone per frame.
             for (int i = 0; i < Clones.Count; i++)
@@ -286,7 +286,7 @@ namespace SmartBuild
             Vector3 anchor = ghost.transform.position;
             Quaternion ghostRot = BlueprintPlacer.AnchorRotation(ghost);
 
-            float? anchorGround = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : (float?)null;
+            float? anchorGround = GridState.FollowTerrain ? GameApi.GroundHeight(anchor) : null;
             int shiftedCopy = -1;
             float copyShift = 0f;
             for (int i = 0; i < BpClones.Count; i++)
@@ -754,13 +754,12 @@ namespace SmartBuild
                 _designerStyle = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontSize = 16, fontStyle = FontStyle.Bold };
                 _designerStyle.normal.textColor = Color.white;
             }
-            GUIStyle style = _designerStyle;
             var rect = new Rect(top.x - 360, Screen.height - top.y - 14, 720, 28);
             Color prev = GUI.color;
             GUI.color = new Color(0, 0, 0, 0.8f);
-            GUI.Label(new Rect(rect.x + 1.5f, rect.y + 1.5f, rect.width, rect.height), text, style);
+            GUI.Label(new Rect(rect.x + 1.5f, rect.y + 1.5f, rect.width, rect.height), text, _designerStyle);
             GUI.color = DesignerColor;
-            GUI.Label(rect, text, style);
+            GUI.Label(rect, text, _designerStyle);
             GUI.color = prev;
         }
 

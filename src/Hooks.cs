@@ -45,11 +45,9 @@ namespace SmartBuild
 
                 // A grid tilt is a whole-grid rotation: add it to whatever the
                 // vanilla facing is.
-                GameObject tilted = __instance.m_placementGhost;
-
-                if (!GridHold.Frozen && GridState.HasTilt && tilted != null)
+                if (!GridHold.Frozen && GridState.HasTilt && ghost != null)
                 {
-                    tilted.transform.rotation = tilted.transform.rotation * GridState.TiltRotation;
+                    ghost.transform.rotation = ghost.transform.rotation * GridState.TiltRotation;
                 }
 
                 GridHold.Apply(__instance);

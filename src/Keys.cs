@@ -62,7 +62,7 @@ namespace SmartBuild
 
             for (int i = 1; i < p.Length; i++)
             {
-                args[i] = p[i].ParameterType == typeof(bool) ? (object)false : p[i].DefaultValue;
+                args[i] = p[i].ParameterType == typeof(bool) ? false : p[i].DefaultValue;
             }
 
             return (bool)method.Invoke(null, args);

@@ -231,10 +231,7 @@ namespace SmartBuild {
                 else BlueprintSession.OnSelectKey(player, Keys.Held(ModConfig.BigStepModifier.Value));
             } else if (Keys.Down(ModConfig.KeyDeleteBlueprint.Value)) {
                 BlueprintSession.OnDeleteKey(player);
-            } else
-
-
-            {
+            } else {
                 bool rotateHeld = Keys.Held(ModConfig.KeyRotation.Value);
                 bool tiltHeld = rotateHeld && GridState.TiltMode;
                 // Without R or an axis key the wheel isn't ours, so drop what it gathered.
