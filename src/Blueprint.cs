@@ -12,7 +12,7 @@ namespace SmartBuild;
 internal sealed class Blueprint
 {
     /// <summary>How near a point must lie to the bounds' faces to count as on them.</summary>
-    private const float EdgeTolerance = 0.05f;
+    internal const float EdgeTolerance = 0.05f;
 
     public string Name { get; }
     public List<WorldPiece> Items { get; }

@@ -90,7 +90,7 @@ namespace SmartBuild
 
                 Decorate(stub, blueprint.Name, blueprint.Items.Count + (blueprint.Items.Count == 1 ? " piece" : " pieces"), blueprint, player);
 
-                PieceManager.Instance.RegisterPieceInPieceTable(stub, "SmartHammerPieceTable", Category);
+                PieceManager.Instance.RegisterPieceInPieceTable(stub, SmartHammer.TableName, Category);
                 StubsByName[blueprint.Name] = stub;
                 BlueprintsByPrefabName[prefabName] = blueprint;
                 Version++;
@@ -265,7 +265,7 @@ namespace SmartBuild
             foreach (var point in blueprint.OuterSnapPoints(lookup))
             {
                 var snap = new GameObject(
-                    Blueprint.SnapPointLabel(point, boundsMin, boundsMax, 0.05f));
+                    Blueprint.SnapPointLabel(point, boundsMin, boundsMax, Blueprint.EdgeTolerance));
                 snap.tag = "snappoint";
                 snap.layer = LayerMask.NameToLayer("piece");
                 snap.transform.SetParent(stub.transform, false);

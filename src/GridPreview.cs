@@ -671,7 +671,7 @@ namespace SmartBuild
             GUIUtility.RotateAroundPivot(angle, from);
             Color prevColor = GUI.color;
             GUI.color = color;
-            GUI.DrawTexture(new Rect(from.x, from.y - ReadoutHoldSeconds, diff.magnitude, 3f), _line);
+            GUI.DrawTexture(new Rect(from.x, from.y - 1.5f, diff.magnitude, 3f), _line);
             GUI.color = prevColor;
             GUI.matrix = prevMatrix;
         }

@@ -165,7 +165,7 @@ namespace SmartBuild {
                 if (_designerDownAt < 0f) {
                     _designerDownAt = Time.time;
                     _designerHoldFired = false;
-                } else if (!_designerHoldFired && Time.time - _designerDownAt >= 0.5f) {
+                } else if (!_designerHoldFired && Time.time - _designerDownAt >= DesignerSession.HoldToRemoveSeconds) {
                     _designerHoldFired = true;
                     DesignerSession.TurnOff(player);
                 }
