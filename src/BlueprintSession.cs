@@ -71,7 +71,7 @@ internal static class BlueprintSession
 
         var id = piece.GetInstanceID();
 
-        // No Ward / no Shift: just this piece.
+        // No Shift: just this piece.
         if (!wholeGroup)
         {
             var nowSelected = Selection.Toggle(id, captured);
@@ -85,7 +85,7 @@ internal static class BlueprintSession
             return;
         }
 
-        // Ward + Shift: gather this piece's group - its group-mates that
+        // Shift: gather this piece's group - its group-mates that
         // also fit the blueprint, nearest first - and toggle them together.
         var members = new List<KeyValuePair<int, WorldPiece>>
         {

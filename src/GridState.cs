@@ -35,7 +35,7 @@ namespace SmartBuild
         public static Quaternion TiltRotation => GridMath.Turn(Tilt);
 
         /// <summary>
-        /// The tilt control's MMB-drag target, picked the same way the grid-axis turn target is,
+        /// The tilt control's target, picked the same way the grid-axis turn target is,
         /// but with no axis choice — yaw is the shared fallback when both or neither of X/Z is held.
         /// </summary>
         public static TurnAxis TiltTarget(bool xHeld, bool zHeld)
@@ -166,7 +166,7 @@ namespace SmartBuild
         public static void AdjustRotationZ(float degrees) => AdjustTurn(GridAxis.Rows, TurnAxis.Yaw, degrees);
 
         /// <summary>
-        /// Resolves which grid axis a MMB-drag turns right now — the <see cref="RotationAxisChoice"/>
+        /// Resolves which grid axis the rotation key turns right now — the <see cref="RotationAxisChoice"/>
         /// override, else the auto-picked axis — and which rotation it turns (held [X] → pitch,
         /// held [Z] → roll, neither/both → yaw).
         /// </summary>
@@ -177,7 +177,7 @@ namespace SmartBuild
         }
 
         /// <summary>
-        /// Overrides which axis a MMB-drag turns; <c>null</c> means the auto choice.
+        /// Overrides which axis the rotation key turns; <c>null</c> means the auto choice.
         /// <see cref="ResetAll"/> clears it and <see cref="Reset"/> leaves it.
         /// </summary>
         public static GridAxis? RotationAxisChoice { get; private set; }
@@ -249,7 +249,7 @@ namespace SmartBuild
         private static float Component(Vector3 v, TurnAxis turn) => turn == TurnAxis.Pitch ? v.x
             : turn == TurnAxis.Yaw ? v.y : v.z;
 
-        /// <summary>Picks which stagger an [X]+/[Z]+ MMB-drag targets for a held set.</summary>
+        /// <summary>Picks which stagger the stagger key with [X] / [Z] targets for a held set.</summary>
         public static StaggerAxis StaggerTarget(bool xHeld, bool zHeld)
         {
             if (xHeld && zHeld)
@@ -374,7 +374,7 @@ namespace SmartBuild
         };
 
         /// <summary>
-        /// Everything <see cref="GridMath.Expand"/> needs to lay out a grid of this footprint,
+        /// Everything <see cref="GridLayout"/> needs to lay out a grid of this footprint,
         /// from the current settings. Shared by placement and the preview so they cannot drift.
         /// </summary>
         public static GridLayout LayoutFor(Footprint fp) => new GridLayout(new GridShape
