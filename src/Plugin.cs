@@ -25,7 +25,7 @@ namespace SmartBuild {
         internal static ManualLogSource Log;
         internal static bool RotationAdjusted { get; private set; }
 
-        // Logs each distinct problem once. Per-frame errors would bury the log file.
+        // The problems LogOnce has already logged, by key.
         private static readonly HashSet<string> Logged = new HashSet<string>();
         private bool _keyClashesChecked;
         private KeyCode _repeatKey;
