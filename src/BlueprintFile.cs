@@ -28,7 +28,7 @@ internal static class BlueprintFile
         var builder = new StringBuilder(name.Length + Extension.Length);
         foreach (var c in name)
         {
-            builder.Append(Unsafe.Contains(c) ? '_' : c);
+            builder.Append(Unsafe.Contains(c) || c == '%' ? "%" + ((int)c).ToString("X2") : c.ToString());
         }
         return builder.Append(Extension).ToString();
     }

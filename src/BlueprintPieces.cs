@@ -334,7 +334,7 @@ namespace SmartBuild
             builder.Append(PiecePrefix);
             foreach (var c in blueprintName)
             {
-                builder.Append(char.IsLetterOrDigit(c) ? c : '_');
+                builder.Append(char.IsLetterOrDigit(c) ? c.ToString() : "_" + ((int)c).ToString("x4"));
             }
 
             return builder.ToString();

@@ -70,6 +70,13 @@ namespace SmartBuild.Tests
             Assert.Contains("> Saved blueprint 'Porch' (2 pieces)", said);
             Assert.Contains("wood_floor", File.ReadAllText(Path.Combine(Game.Blueprints, "Porch.blueprint")));
             Assert.True(InMenu(Game.Player, "Porch"));
+            // Names apart only in punctuation keep a file and an entry each.
+            foreach (var name in new[] { "Porch_2", "Porch/2" })
+                Run("aim 0 -0.1 6", "tap F", "hold LeftControl", "tap S", "release LeftControl", "type " + name, "frames 1");
+            var saved = Directory.GetFiles(Game.Blueprints).Select(File.ReadAllText).ToList();
+            Assert.Contains("#Name:Porch_2\n", saved.Select(text => text.Substring(0, 14)));
+            Assert.Contains("#Name:Porch/2\n", saved.Select(text => text.Substring(0, 14)));
+            Assert.Contains(Game.Player.m_buildPieces.m_pieces, piece => piece.GetComponent<Piece>().m_name == "Porch_2");
         }
 
         [Fact]

@@ -487,8 +487,8 @@ namespace SmartBuild.Tests
 
         [Theory]
         [InlineData("My Hut", "My Hut.blueprint")]
-        [InlineData("a/b\\c:d", "a_b_c_d.blueprint")]
-        [InlineData("*?\"<>|", "______.blueprint")]
+        [InlineData("a/b\\c:d", "a%2Fb%5Cc%3Ad.blueprint")]
+        [InlineData("a_b%", "a_b%25.blueprint")]
         public void FileNameFor_ReplacesCharactersNoFileNameHolds(string name, string expected) =>
             Assert.Equal(expected, BlueprintFile.FileNameFor(name));
     }
