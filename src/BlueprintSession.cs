@@ -523,7 +523,7 @@ internal static class BlueprintSession
                 foreach (var id in stale)
                 {
                     Live.Remove(id);
-                    Selection.Toggle(id, default);
+                    Selection.Remove(id);
                 }
             }
         }
