@@ -162,6 +162,7 @@ namespace SmartBuild
                 Hide();
                 Blocked = 0;
                 _anchorBlocked = false;
+                OutlineMode = false;
                 return;
             }
 
@@ -394,10 +395,10 @@ namespace SmartBuild
             if (OutlineMode && Layout != null && player.m_placementGhost != null)
                 DrawOutline(player.m_placementGhost);
 
-            // The axes sit above the whole grid's top when there is one; under a single piece they show only while an axis key is held.
+            // The axes sit above the whole grid's top when there is one; under a single piece they show only while a grid tool key is held.
             if (GridState.IsGrid)
-                DrawAxisArrows(player.m_placementGhost, Foot.MaxY);
-            else if (Plugin.AxisKeyHeld() && player.m_placementGhost != null)
+                DrawAxisArrows(player.m_placementGhost, Foot.MaxY + Mathf.Max(0f, Step.Y.y * (GridState.Layers - 1)));
+            else if (arrowsHeld && player.m_placementGhost != null)
                 DrawAxisArrows(player.m_placementGhost, Footprint.Measure(player.m_placementGhost).MaxY);
 
             if (!hudShown || !ShowReadout) return;

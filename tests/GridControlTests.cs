@@ -133,6 +133,7 @@ namespace SmartBuild.Tests
         [Fact]
         public void J13_Preview_OneGhostPerExtraCellBlockedOnesHighlightedOutlineWhenBig()
         {
+            Assert.Contains("Label: Y", Run("hold G", "frames 1", "screen", "release G"));
             Run(Grid(1, 2));
             Run("aim -40 0 -11", "frames 6");
             var clone = GameObject.Find("SmartBuildGhost");
@@ -159,6 +160,7 @@ namespace SmartBuild.Tests
         public void J15_Panel_FieldsWriteTheirSettingsAndItsButtonsWork()
         {
             Assert.Contains("No window on screen", Run("field 1 5"));
+            Assert.StartsWith("Could not run", Run("field 99999999999 5").Single());
             Run("tap K", "field 1 4", "field 4 50");
             Assert.Contains("X 4  Y 1  Z 1  |  gap 12 / 0 / 0 m", Readout());
             Assert.Contains(Run("screen"), line => line.Contains("Width (X) | field 1 [4]") && line.Contains("| field 4 [12] |"));
