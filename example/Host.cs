@@ -62,7 +62,7 @@ namespace SmartBuild.Example
             {
                 if (!Command(words[0], rest)) _print("Unknown command: " + line);
             }
-            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IndexOutOfRangeException)
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IndexOutOfRangeException || ex is OverflowException)
             {
                 _print("Could not run '" + line + "': " + ex.Message);
             }
