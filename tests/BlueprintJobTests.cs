@@ -74,8 +74,8 @@ namespace SmartBuild.Tests
             foreach (var name in new[] { "Porch_2", "Porch/2" })
                 Run("aim 0 -0.1 6", "tap F", "hold LeftControl", "tap S", "release LeftControl", "type " + name, "frames 1");
             var saved = Directory.GetFiles(Game.Blueprints).Select(File.ReadAllText).ToList();
-            Assert.Contains("#Name:Porch_2\n", saved.Select(text => text.Substring(0, 14)));
-            Assert.Contains("#Name:Porch/2\n", saved.Select(text => text.Substring(0, 14)));
+            Assert.Contains(saved, text => text.StartsWith("#Name:Porch_2\n"));
+            Assert.Contains(saved, text => text.StartsWith("#Name:Porch/2\n"));
             Assert.Contains(Game.Player.m_buildPieces.m_pieces, piece => piece.GetComponent<Piece>().m_name == "Porch_2");
         }
 
